@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using SimpleJSON;
+
+
+namespace GalmeVan.Server.Results
+{
+	/// <summary>
+	/// Read-only result; toJSON throws NotSupportedException.
+	/// </summary>
+	public class News : List<INewsItem>, IResult
+	{
+
+		public DateTime createdWhen { get; set; }
+
+		public News() {}
+		public void parseJSON(String json)
+		{
+			// No null check here: unparsable input makes the lookups below throw.
+			JSONNode requestClass = JSONNode.Parse (json);
+			try
+			{
+				createdWhen = DateTime.Parse (requestClass["createdWhen"].Value); 
+			}
+			catch (FormatException)
+			{
+				createdWhen = System.DateTime.Now;
+			}
+			// Only "score" and "text" item types are kept; entries of any other type are skipped
+			// silently.
+			foreach (JSONClass jsonClass in requestClass["items"].AsArray)
+			{
+				INewsItem newsItem = null;
+				if (jsonClass["itemType"].Value == "score")
+				{
+					newsItem = new ScoreNewsItem { playerName = jsonClass["playerName"].Value,team = jsonClass["team"].Value, score = jsonClass["score"].AsInt };
+				}
+				if (jsonClass["itemType"].Value == "text")
+				{
+					newsItem = new TextNewsItem { message = jsonClass["message"].Value };
+				}
+				if (newsItem!=null)
+					Add (newsItem);
+			}
+		}
+		public string toJSON()
+		{
+			throw new NotSupportedException ();
+		}
+	}
+}
