@@ -309,6 +309,7 @@ namespace LorvoLor
         
         private void HandleLoadRequest(string eventParameter)
         {
+            CheckForUpdates(eventParameter);
         }
 
 
@@ -379,15 +380,15 @@ namespace LorvoLor
                     this.Notify(new GameEvent(eventName, fileInfo.AssetId + "," + fileInfo.Name + "," + fileInfo.Progress + "," + fileInfo.ProgressMax));
                     break;
 
-                case FileServerManager.FileState.Idle:
+                case FileServerManager.FileState.Lookup:
                     this.Notify(new GameEvent("AssetLookup", fileInfo.AssetId));
                     break;
 
-                case FileServerManager.FileState.Corrupt:
+                case FileServerManager.FileState.Corrupted:
                     this.Notify(new GameEvent("AssetCorrupted", fileInfo.AssetId));
                     break;
 
-                case FileServerManager.FileState.Complete:
+                case FileServerManager.FileState.Completed:
                     this.Notify(new GameEvent("AssetReady", fileInfo.AssetId));
                     break;
                 default:
@@ -427,10 +428,10 @@ namespace LorvoLor
         {
             switch (fileInfo.State)
             {
-                case FileServerManager.FileState.Complete:
+                case FileServerManager.FileState.Completed:
                     HandleCompletedAsset(fileInfo);
                     break;
-                case FileServerManager.FileState.Corrupt:
+                case FileServerManager.FileState.Corrupted:
                     HandleCorruptedAsset(fileInfo.AssetId);
                     break;
                 default:
@@ -460,10 +461,10 @@ namespace LorvoLor
             // asset type specific methods
             switch (fileInfo.Type)
             {
-                case ResourceServerManager.FileType.Binary:
+                case ResourceServerManager.FileType.Bundle:
                     break;
 
-                case ResourceServerManager.FileType.Resource:
+                case ResourceServerManager.FileType.Config:
                     // A missing, empty or unreadable config.json is logged only. The version and
                     // path below are still recorded.
                     try
@@ -597,6 +598,42 @@ namespace LorvoLor
         #endregion Dynamic Resource Lifecycle
 
         #region Dynamic Resource Load
+
+        /// <summary>
+        /// Loads a Texture2D or Sprite from the asset's unpacked folder and keeps it in the
+        /// in-memory cache, so a second call gives the cached object. Null when the asset or the
+        /// file isn't there.
+        /// </summary>
+        public T LoadDynamicResource<T>(string assetId, string folder, string name) where T : UnityEngine.Object
+        {
+            string key = folder + Path.DirectorySeparatorChar + name;
+            if (IsDynamicResourceLoaded(assetId, folder, name))
+            {
+                return this._cache[assetId][key] as T;
+            }
+
+            string cachePath = RegistryManagerUnity.Instance.GetLocalProperty(GetRegistryKey(assetId), "cache_path");
+            if (String.IsNullOrEmpty(cachePath))
+            {
+                return null;
+            }
+
+            UnityEngine.Object loadedObj = LoadDynamicObject<T>(cachePath + Path.DirectorySeparatorChar + key);
+            if (loadedObj == null)
+            {
+                return null;
+            }
+
+            if (!this._cache.ContainsKey(assetId))
+            {
+                this._cache[assetId] = new Dictionary<string, UnityEngine.Object>();
+            }
+            lock (this._cache[assetId])
+            {
+                this._cache[assetId][key] = loadedObj;
+            }
+            return loadedObj as T;
+        }
 
         /// <summary>
         /// Dispatches on the type's simple name. Only Texture2D and Sprite are handled, and any

@@ -69,7 +69,7 @@ namespace GalmeVan.Server
 				{"app_id", appId },
 				{"asset_id", assetId }
 			};
-			WebServiceDispatcher.Instance.Get(this, "/lookup", parameters, RequestPriority.HIGH, info);
+			WebServiceDispatcher.Instance.Get(this, "/lookup", parameters, RequestPriority.High, info);
 		
 			return true;
 		}

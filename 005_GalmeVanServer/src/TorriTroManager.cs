@@ -1,5 +1,6 @@
 using System;
 using CoreWebServices;
+using WebServicesCommon;
 using System.Collections.Generic;
 using GalmeVan.Server.Results;
 using SimpleJSON;
@@ -58,7 +59,7 @@ namespace GalmeVan.Server
 			var torriTroData = new TorriTroData();
 			torriTroData.torriTroServerResponseType = TorriTroServerResponseType.GetCompetition;
 			Console.WriteLine("TorriTroManager RequestGetCompetition " + competitionId);
-			WebServiceDispatcher.Instance.Get(this, "/competitions/appId/"+AppId+"/id/"+competitionId,	null, RequestPriority.HIGH, torriTroData);
+			WebServiceDispatcher.Instance.Get(this, "/competitions/appId/"+AppId+"/id/"+competitionId,	null, RequestPriority.High, torriTroData);
 		}
 
 
@@ -69,7 +70,7 @@ namespace GalmeVan.Server
 
 			var torriTroData = new TorriTroData();
 			torriTroData.torriTroServerResponseType = TorriTroServerResponseType.GetCompetitions;
-			WebServiceDispatcher.Instance.Get(this,	"/competitions/appId/"+AppId, null, RequestPriority.HIGH, torriTroData);
+			WebServiceDispatcher.Instance.Get(this,	"/competitions/appId/"+AppId, null, RequestPriority.High, torriTroData);
 		}
 
 		public void RequestSearchAllCompetitions(List<string> tags)
@@ -97,7 +98,7 @@ namespace GalmeVan.Server
 			// Search reuses the GetCompetitions kind, so its reply is parsed as a Competitions
 			// list like a plain listing.
 			torriTroData.torriTroServerResponseType = TorriTroServerResponseType.GetCompetitions;
-			WebServiceDispatcher.Instance.Post(this, "/competitions/appId/" + AppId + "/search", null, requestClass.ToJSON (1), RequestPriority.HIGH, torriTroData);
+			WebServiceDispatcher.Instance.Post(this, "/competitions/appId/" + AppId + "/search", null, requestClass.ToJSON (1), RequestPriority.High, torriTroData);
 		}
 
 		public void RequestGetFixture(string fixtureId)
@@ -107,7 +108,7 @@ namespace GalmeVan.Server
 
 			var torriTroData = new TorriTroData();
 			torriTroData.torriTroServerResponseType = TorriTroServerResponseType.GetFixture;
-			WebServiceDispatcher.Instance.Get (this, "/fixtures/" + fixtureId, null, RequestPriority.HIGH, torriTroData);
+			WebServiceDispatcher.Instance.Get (this, "/fixtures/" + fixtureId, null, RequestPriority.High, torriTroData);
 		}
 
 		public void RequestSubmitScore(string fixtureId, string team, long score)
@@ -131,7 +132,7 @@ namespace GalmeVan.Server
 			{
 				{"alt", "scoreIncrement" }
 			};
-			WebServiceDispatcher.Instance.Put(this, "/fixtures/" + fixtureId, parameters, fixture.toJSON(), RequestPriority.HIGH, torriTroData);
+			WebServiceDispatcher.Instance.Put(this, "/fixtures/" + fixtureId, parameters, fixture.toJSON(), RequestPriority.High, torriTroData);
 		}
 
 		public void RequestGetNews(string competitionId, string fixtureId)
@@ -150,7 +151,7 @@ namespace GalmeVan.Server
 
 			var torriTroData = new TorriTroData();
 			torriTroData.torriTroServerResponseType = TorriTroServerResponseType.GetNews;
-			WebServiceDispatcher.Instance.Post(this, "/news/search", null, requestClass.ToJSON (1), RequestPriority.HIGH, torriTroData);
+			WebServiceDispatcher.Instance.Post(this, "/news/search", null, requestClass.ToJSON (1), RequestPriority.High, torriTroData);
 		}
 
 		public void RequestGetShop(List<string> tags)
@@ -172,7 +173,7 @@ namespace GalmeVan.Server
 
 			var torriTroData = new TorriTroData();
 			torriTroData.torriTroServerResponseType = TorriTroServerResponseType.GetShop;
-			WebServiceDispatcher.Instance.Post(this, "/shops/search", null, requestClass.ToJSON (1), RequestPriority.HIGH, torriTroData);
+			WebServiceDispatcher.Instance.Post(this, "/shops/search", null, requestClass.ToJSON (1), RequestPriority.High, torriTroData);
 		}
 
 		public void RequestSubmitShopActivity(ShopActivity shopActivity)
@@ -195,7 +196,7 @@ namespace GalmeVan.Server
 
 			var torriTroData = new TorriTroData();
 			torriTroData.torriTroServerResponseType = TorriTroServerResponseType.SubmitShopActivity;
-			WebServiceDispatcher.Instance.Post(this, "/shop-activities", null, requestClass.ToJSON (1), RequestPriority.HIGH, torriTroData);
+			WebServiceDispatcher.Instance.Post(this, "/shop-activities", null, requestClass.ToJSON (1), RequestPriority.High, torriTroData);
 		}
 
 		/// <summary>

@@ -131,7 +131,7 @@ namespace BelbeTia.AccountServer
                 "/notification-registry",
                 null,
                 payload,
-                RequestPriority.LOW,
+                RequestPriority.Low,
                 data
             );
         }   
@@ -329,7 +329,7 @@ namespace BelbeTia.AccountServer
                     "/" + GetPropertyKey(UserPropertyType.user_properties),
                     null,
                     payload,
-                    RequestPriority.LOW,
+                    RequestPriority.Low,
                     data
                 );
             }
@@ -359,7 +359,7 @@ namespace BelbeTia.AccountServer
                     this,
                     "/" + GetPropertyKey(model),
                     parameters,
-                    RequestPriority.MEDIUM,
+                    RequestPriority.Normal,
                     data,
                     false
                 );
@@ -389,7 +389,7 @@ namespace BelbeTia.AccountServer
                     "/" + GetPropertyKey(model),
                     null,
                     FormatKeyValue(model, key, value),
-                    RequestPriority.MEDIUM,
+                    RequestPriority.Normal,
                     data
                 );
             }
@@ -407,7 +407,7 @@ namespace BelbeTia.AccountServer
                     "/" + GetPropertyKey(UserPropertyType.user_coins),
                     null,
                     FormatKeyValues(UserPropertyType.user_coins, keyValues),
-                    RequestPriority.MEDIUM,
+                    RequestPriority.Normal,
                     new AccountCoins()
                 );
             }
@@ -432,7 +432,7 @@ namespace BelbeTia.AccountServer
                     this,
                     "/" + GetPropertyKey(model),
                     parameters,
-                    RequestPriority.MEDIUM,
+                    RequestPriority.Normal,
                     data,
                     false
                 );
@@ -576,7 +576,7 @@ namespace BelbeTia.AccountServer
                    "/" + GetPropertyKey(model),
                    null,
                    FormatKeyValues(model, keyValues),
-                   RequestPriority.MEDIUM,
+                   RequestPriority.Normal,
                    data
                );
            }

@@ -103,7 +103,7 @@ namespace BelbeTia.AdServer
         public List<string> processResponses ()
         {
             List<string> updatedList = new List<string>();
-            List<IResponse> responses = WebServiceDispatcher.Instance.GetResponses (this);
+            IList<IResponse> responses = WebServiceDispatcher.Instance.GetResponses (this);
             foreach (WebServicesCommon.IResponse response in responses)
             {
                 if(response.UrlPath == "/assignments")
@@ -167,6 +167,7 @@ namespace BelbeTia.AdServer
                             mediaCache[mediaData.MediaInfo.mediaId] = mediaData.MediaInfo;
 
                             mediaCache.Flush();
+                            updatedList.Add(mediaData.inventoryId);
                         }
                     }
                 }

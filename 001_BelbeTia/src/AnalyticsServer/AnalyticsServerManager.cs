@@ -105,7 +105,7 @@ namespace BelbeTia.AnalyticsServer
                     "/inventoryviews",
                     null,
                     analyticsJson.ToJSON(1),
-                    RequestPriority.LOW,
+                    RequestPriority.Low,
                     null
                 );
             }

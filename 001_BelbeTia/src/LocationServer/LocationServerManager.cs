@@ -154,7 +154,7 @@ namespace BelbeTia.LocationServer
                 "/locations",
                 null,
                 locationData.ToJsonString(),
-                RequestPriority.LOW,
+                RequestPriority.Low,
                 locationData
             );
 

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime.Remoting.Messaging;
 using System.Threading;
 using System.Diagnostics;
+using System.Text;
 using WebServicesCommon;
 
 namespace CoreWebServices {
@@ -115,8 +116,14 @@ namespace CoreWebServices {
                 try {
                     int threads, ioAsynThreads;
                     ThreadPool.GetAvailableThreads(out threads, out ioAsynThreads);
+                    if (StatsEnabled) {
+                        WebServiceStats.Instance.AvailableThreads = threads;
+                        WebServiceStats.Instance.AvailableIoAsynThreds = ioAsynThreads;
+                    }
 
                     foreach (RequestPriority priority in Enum.GetValues(typeof(RequestPriority))) {
+                        if (StatsEnabled)
+                            WebServiceStats.Instance.RequestsQueued[priority] = _requests[priority].Count;
                         while (_requests[priority].Count > 0) {
                             var request = _requests[priority][0];
                             // Removed before it runs, so a request whose Execute throws is not
@@ -125,7 +132,11 @@ namespace CoreWebServices {
 
                             // A request whose server is missing is discarded without a response.
                             if (_webServices.ContainsKey(request.Id)) {
-                                request.Execute(_webServices[request.Id], new CompletionCallback(ReceiveCallback));
+                                long bytesSent = request.Execute(_webServices[request.Id], new CompletionCallback(ReceiveCallback));
+                                if (StatsEnabled)
+                                    WebServiceStats.Instance.RequestSent(request, bytesSent, _requests[priority].Count);
+                                if (OnRequestSent != null)
+                                    OnRequestSent(request);
                             }
                         }
                     }
@@ -156,15 +167,30 @@ namespace CoreWebServices {
                     string returnValue = (unknownDelegate as AsyncWebServerCaller).EndInvoke(result);
                     var newResponse = new Response(request, returnValue, true);
                     _responses[request.Priority].Add(newResponse);
+                    ResponseQueued(newResponse, returnValue == null ? -1 : Encoding.UTF8.GetByteCount(returnValue));
                 } else if (unknownDelegate is AsyncWebServerStreamCaller) {
                     Stream returnValue = (unknownDelegate as AsyncWebServerStreamCaller).EndInvoke(result);
-                    _responses[request.Priority].Add(new Response(request, returnValue));
+                    var newResponse = new Response(request, returnValue);
+                    _responses[request.Priority].Add(newResponse);
+                    ResponseQueued(newResponse, returnValue == null ? -1 : returnValue.Length);
                 } else {
-                    _responses[request.Priority].Add(new Response(request, false));
+                    var newResponse = new Response(request, false);
+                    _responses[request.Priority].Add(newResponse);
+                    ResponseQueued(newResponse, -1);
                 }
             } catch (Exception ex) {
                 Trace.WriteLine(ex.Message);
             }
+        }
+
+        /// <summary>
+        /// A negative byte count marks a failed call, which has no result.
+        /// </summary>
+        private void ResponseQueued(IResponse response, long bytesReceived) {
+            if (StatsEnabled)
+                WebServiceStats.Instance.ResponseQueued(response.Priority, bytesReceived, _responses[response.Priority].Count);
+            if (OnResponseReceived != null)
+                OnResponseReceived(response);
         }
 
         /// <summary>
@@ -187,6 +213,8 @@ namespace CoreWebServices {
                         }
                     }
                     _responses[priority].RemoveAll(response => toDelete.Contains(response));
+                    if (StatsEnabled)
+                        WebServiceStats.Instance.ResponsesQueued[priority] = _responses[priority].Count;
                 }
             }
             return result;
@@ -303,6 +331,46 @@ namespace CoreWebServices {
             }
             LastUpdate = DateTime.Now;
             LastRequest = "";
+        }
+
+        internal void RequestSent(IRequest request, long bytes, int queued) {
+            lock (this) {
+                RequestsQueued[request.Priority] = queued;
+                RequestsSent[request.Priority]++;
+                BytesSent += bytes;
+                BytesSentTemp += bytes;
+                LastRequest = request.UrlPath;
+                UpdateSpeeds();
+            }
+        }
+
+        internal void ResponseQueued(RequestPriority priority, long bytes, int queued) {
+            lock (this) {
+                ResponsesQueued[priority] = queued;
+                if (bytes < 0) {
+                    ResponsesFailed[priority]++;
+                } else {
+                    ResponsesCompleted[priority]++;
+                    BytesReceived += bytes;
+                    BytesReceivedTemp += bytes;
+                }
+                UpdateSpeeds();
+            }
+        }
+
+        /// <summary>
+        /// Speeds are the bytes since LastUpdate over the seconds since then, renewed at most once
+        /// a second.
+        /// </summary>
+        private void UpdateSpeeds() {
+            double seconds = (DateTime.Now - LastUpdate).TotalSeconds;
+            if (seconds >= 1) {
+                UploadSpeed = (long)(BytesSentTemp / seconds);
+                DownloadSpeed = (long)(BytesReceivedTemp / seconds);
+                BytesSentTemp = 0;
+                BytesReceivedTemp = 0;
+                LastUpdate = DateTime.Now;
+            }
         }
 
         public override string ToString() {

@@ -1,0 +1,12 @@
+using UnityEngine;
+
+namespace CoreWebServicesUnity
+{
+    public static class UnityUtilities
+    {
+        public static string StoragePath
+        {
+            get { return Application.persistentDataPath; }
+        }
+    }
+}
