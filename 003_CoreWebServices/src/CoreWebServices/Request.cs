@@ -65,7 +65,7 @@ namespace CoreWebServices {
     }
 
     public class PostRequest : Request {
-        private string content;
+        protected string content;
 
         public PostRequest(string id, string urlPath, IDictionary<string, string> urlParams, string content, RequestPriority priority, object state)
             : base(id, urlPath, urlParams, priority, state) {
@@ -77,12 +77,9 @@ namespace CoreWebServices {
         }
     }
 
-    public class PutRequest : Request {
-        private string content;
-
+    public class PutRequest : PostRequest {
         public PutRequest(string id, string urlPath, IDictionary<string, string> urlParams, string content, RequestPriority priority, object state)
-            : base(id, urlPath, urlParams, priority, state) {
-            this.content = content;
+            : base(id, urlPath, urlParams, content, priority, state) {
         }
 
         public override long Execute(WebServiceClient client, CompletionCallback callback) {
