@@ -86,7 +86,8 @@ namespace CoreWebServices {
         public void Get(object serverObj, string urlPath, IDictionary<string, string> urlParams, RequestPriority priority, object state = null, bool asStream = false) {
             string serverID = GetServerID(serverObj);
             if (_webServices.ContainsKey(serverID)) {
-                _requests[priority].Add(new GetRequest(serverID, urlPath, urlParams, priority, state, asStream));
+                lock (_requests[priority])
+                    _requests[priority].Add(new GetRequest(serverID, urlPath, urlParams, priority, state, asStream));
                 _waitEvent.Set();
             }
         }
@@ -94,7 +95,8 @@ namespace CoreWebServices {
         public void Post(object serverObj, string urlPath, IDictionary<string, string> urlParams, string content, RequestPriority priority, object state = null) {
             string serverID = GetServerID(serverObj);
             if (_webServices.ContainsKey(serverID)) {
-                _requests[priority].Add(new PostRequest(serverID, urlPath, urlParams, content, priority, state));
+                lock (_requests[priority])
+                    _requests[priority].Add(new PostRequest(serverID, urlPath, urlParams, content, priority, state));
                 _waitEvent.Set();
             }
         }
@@ -102,7 +104,8 @@ namespace CoreWebServices {
         public void Put(object serverObj, string urlPath, IDictionary<string, string> urlParams, string content, RequestPriority priority, object state = null) {
             string serverID = GetServerID(serverObj);
             if (_webServices.ContainsKey(serverID)) {
-                _requests[priority].Add(new PutRequest(serverID, urlPath, urlParams, content, priority, state));
+                lock (_requests[priority])
+                    _requests[priority].Add(new PutRequest(serverID, urlPath, urlParams, content, priority, state));
                 _waitEvent.Set();
             }
         }
@@ -125,10 +128,14 @@ namespace CoreWebServices {
                         if (StatsEnabled)
                             WebServiceStats.Instance.RequestsQueued[priority] = _requests[priority].Count;
                         while (_requests[priority].Count > 0) {
-                            var request = _requests[priority][0];
-                            // Removed before it runs, so a request whose Execute throws is not
-                            // retried.
-                            _requests[priority].RemoveAt(0);
+                            IRequest request;
+                            // Only this worker removes, so the list still holds one here.
+                            lock (_requests[priority]) {
+                                request = _requests[priority][0];
+                                // Removed before it runs, so a request whose Execute throws is not
+                                // retried.
+                                _requests[priority].RemoveAt(0);
+                            }
 
                             // A request whose server is missing is discarded without a response.
                             if (_webServices.ContainsKey(request.Id)) {
@@ -166,16 +173,19 @@ namespace CoreWebServices {
                 if (unknownDelegate is AsyncWebServerCaller) {
                     string returnValue = (unknownDelegate as AsyncWebServerCaller).EndInvoke(result);
                     var newResponse = new Response(request, returnValue, true);
-                    _responses[request.Priority].Add(newResponse);
+                    lock (_responses[request.Priority])
+                        _responses[request.Priority].Add(newResponse);
                     ResponseQueued(newResponse, returnValue == null ? -1 : Encoding.UTF8.GetByteCount(returnValue));
                 } else if (unknownDelegate is AsyncWebServerStreamCaller) {
                     Stream returnValue = (unknownDelegate as AsyncWebServerStreamCaller).EndInvoke(result);
                     var newResponse = new Response(request, returnValue);
-                    _responses[request.Priority].Add(newResponse);
+                    lock (_responses[request.Priority])
+                        _responses[request.Priority].Add(newResponse);
                     ResponseQueued(newResponse, returnValue == null ? -1 : returnValue.Length);
                 } else {
                     var newResponse = new Response(request, false);
-                    _responses[request.Priority].Add(newResponse);
+                    lock (_responses[request.Priority])
+                        _responses[request.Priority].Add(newResponse);
                     ResponseQueued(newResponse, -1);
                 }
             } catch (Exception ex) {
@@ -204,15 +214,15 @@ namespace CoreWebServices {
             if (_webServices.ContainsKey(serverID)) {
                 foreach (RequestPriority priority in Enum.GetValues(typeof(RequestPriority))) {
                     List<IResponse> toDelete = new List<IResponse>();
-                    // Iterates a snapshot, so responses appended during the loop are not visited
-                    // here.
-                    foreach (IResponse response in _responses[priority].ToArray()) {
-                        if (response.Id == serverID) {
-                            toDelete.Add(response);
-                            result.Add(response);
+                    lock (_responses[priority]) {
+                        foreach (IResponse response in _responses[priority].ToArray()) {
+                            if (response.Id == serverID) {
+                                toDelete.Add(response);
+                                result.Add(response);
+                            }
                         }
+                        _responses[priority].RemoveAll(response => toDelete.Contains(response));
                     }
-                    _responses[priority].RemoveAll(response => toDelete.Contains(response));
                     if (StatsEnabled)
                         WebServiceStats.Instance.ResponsesQueued[priority] = _responses[priority].Count;
                 }
