@@ -607,7 +607,7 @@ namespace LorvoLor
         public T LoadDynamicResource<T>(string assetId, string folder, string name) where T : UnityEngine.Object
         {
             string key = folder + Path.DirectorySeparatorChar + name;
-            if (IsDynamicResourceLoaded(assetId, folder, name))
+            if (IsDynamicResourceLoaded(assetId, folder, name) && this._cache[assetId][key] is T)
             {
                 return this._cache[assetId][key] as T;
             }
