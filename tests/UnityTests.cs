@@ -105,6 +105,7 @@ namespace Tests
             Assert.Equal("Winter Cup", sports.Competitions["C1"].name);
             Assert.False(sports.Competitions.ContainsKey("C9"));
             Assert.Equal("F1;F2", RegistryManagerUnity.Instance.GetLocalProperty("competition_C1", "allFixtures"));
+            Assert.Equal("Opening match", RegistryManagerUnity.Instance.GetLocalProperty("fixture_F1", "description"));
             Assert.Equal(2, sports.News.Count);
             Assert.Equal(new[] { "ball", "kit" }, sports.Shop.Select(i => i.itemKey));
         }
@@ -168,6 +169,7 @@ namespace Tests
             Assert.Equal(2, sprite.texture.width);
             Assert.True(resources.IsDynamicResourceLoaded("pack1", "images", "logo.png"));
             Assert.Same(sprite, resources.LoadDynamicResource<Sprite>("pack1", "images", "logo.png"));
+            Assert.Equal(2, resources.LoadDynamicResource<Texture2D>("pack1", "images", "logo.png").width);
         }
     }
 }

@@ -608,6 +608,7 @@ namespace LorvoLor {
 					CoreWebServicesUnity.RegistryManagerUnity.Instance.SetLocalProperty ("fixture_" + serverFixture.fixtureId, "endDate", serverFixture.endDate.ToString (invariantCulture));
 					
 					CoreWebServicesUnity.RegistryManagerUnity.Instance.SetLocalProperty ("fixture_" + serverFixture.fixtureId, "status", serverFixture.status);
+					CoreWebServicesUnity.RegistryManagerUnity.Instance.SetLocalProperty ("fixture_" + serverFixture.fixtureId, "description", serverFixture.description);
 					
 					CoreWebServicesUnity.RegistryManagerUnity.Instance.SetLocalProperty ("fixture_" + serverFixture.fixtureId, "teamAName", serverFixture.teamAName);
 					CoreWebServicesUnity.RegistryManagerUnity.Instance.SetLocalProperty ("fixture_" + serverFixture.fixtureId, "teamAScore", "" + serverFixture.teamAScore);
@@ -691,6 +692,7 @@ namespace LorvoLor {
 					CoreWebServicesUnity.RegistryManagerUnity.Instance.SetLocalProperty ("fixture_" + serverFixture.fixtureId, "endDate", serverFixture.endDate.ToString (invariantCulture));
 					
 					CoreWebServicesUnity.RegistryManagerUnity.Instance.SetLocalProperty ("fixture_" + serverFixture.fixtureId, "status", serverFixture.status);
+					CoreWebServicesUnity.RegistryManagerUnity.Instance.SetLocalProperty ("fixture_" + serverFixture.fixtureId, "description", serverFixture.description);
 					
 					CoreWebServicesUnity.RegistryManagerUnity.Instance.SetLocalProperty ("fixture_" + serverFixture.fixtureId, "teamAName", serverFixture.teamAName);
 					CoreWebServicesUnity.RegistryManagerUnity.Instance.SetLocalProperty ("fixture_" + serverFixture.fixtureId, "teamAScore", "" + serverFixture.teamAScore);
@@ -746,6 +748,7 @@ namespace LorvoLor {
 					CoreWebServicesUnity.RegistryManagerUnity.Instance.SetLocalProperty ("fixture_" + serverFixture.fixtureId, "endDate", serverFixture.endDate.ToString (invariantCulture));
 					
 					CoreWebServicesUnity.RegistryManagerUnity.Instance.SetLocalProperty ("fixture_" + serverFixture.fixtureId, "status", serverFixture.status);
+					CoreWebServicesUnity.RegistryManagerUnity.Instance.SetLocalProperty ("fixture_" + serverFixture.fixtureId, "description", serverFixture.description);
 					
 					CoreWebServicesUnity.RegistryManagerUnity.Instance.SetLocalProperty ("fixture_" + serverFixture.fixtureId, "teamAName", serverFixture.teamAName);
 					CoreWebServicesUnity.RegistryManagerUnity.Instance.SetLocalProperty ("fixture_" + serverFixture.fixtureId, "teamAScore", "" + serverFixture.teamAScore);
