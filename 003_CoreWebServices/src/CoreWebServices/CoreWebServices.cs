@@ -173,19 +173,13 @@ namespace CoreWebServices {
                 if (unknownDelegate is AsyncWebServerCaller) {
                     string returnValue = (unknownDelegate as AsyncWebServerCaller).EndInvoke(result);
                     var newResponse = new Response(request, returnValue, true);
-                    lock (_responses[request.Priority])
-                        _responses[request.Priority].Add(newResponse);
                     ResponseQueued(newResponse, returnValue == null ? -1 : Encoding.UTF8.GetByteCount(returnValue));
                 } else if (unknownDelegate is AsyncWebServerStreamCaller) {
                     Stream returnValue = (unknownDelegate as AsyncWebServerStreamCaller).EndInvoke(result);
                     var newResponse = new Response(request, returnValue);
-                    lock (_responses[request.Priority])
-                        _responses[request.Priority].Add(newResponse);
                     ResponseQueued(newResponse, returnValue == null ? -1 : returnValue.Length);
                 } else {
                     var newResponse = new Response(request, false);
-                    lock (_responses[request.Priority])
-                        _responses[request.Priority].Add(newResponse);
                     ResponseQueued(newResponse, -1);
                 }
             } catch (Exception ex) {
@@ -194,9 +188,12 @@ namespace CoreWebServices {
         }
 
         /// <summary>
-        /// A negative byte count marks a failed call, which has no result.
+        /// Adds the response to its priority's queue; a negative byte count marks a failed call,
+        /// which has no result.
         /// </summary>
         private void ResponseQueued(IResponse response, long bytesReceived) {
+            lock (_responses[response.Priority])
+                _responses[response.Priority].Add(response);
             if (StatsEnabled)
                 WebServiceStats.Instance.ResponseQueued(response.Priority, bytesReceived, _responses[response.Priority].Count);
             if (OnResponseReceived != null)
