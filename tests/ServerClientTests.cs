@@ -163,6 +163,9 @@ namespace Tests
 
             account.RegisterForNotifications("token-4", "server-1", "TEST", "game", "news");
             Assert.True(StubFixture.Until(() => stub.Posted("/account/notification-registry").Any(p => p["token_id"] == "token-4" && p["account_id"] == "user-4")));
+
+            account.SetCloudData(AccountServerManager.UserPropertyType.user_properties, "motto", "say \"hi\"");
+            Assert.Contains(Results<AccountServerManager.AccountData>(process, r => r.Any(d => d.Key == "motto")), d => d.Value == "say \"hi\"");
         }
 
         [Fact]

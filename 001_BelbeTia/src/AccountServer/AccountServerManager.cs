@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using WebServicesCommon;
 using SimpleJSON;
 using System.Linq;
+using System.Text.RegularExpressions;
 using CoreWebServices;
 
 #pragma warning disable 0219
@@ -204,10 +205,9 @@ namespace BelbeTia.AccountServer
                         if (data == null) {                             
                             continue;
                         }
-                        // Every "null" substring is replaced with an empty JSON string before
-                        // parsing. This also changes any value that merely contains the text
-                        // "null".
-                        var result = response.StringResult.Replace("null", "\"\"");
+                        // Each null value (the literal after ':', ',' or '[') is replaced with an
+                        // empty JSON string before parsing; a word that contains "null" is kept.
+                        var result = Regex.Replace(response.StringResult, @"(?<=[:,\[]\s*)null(?=\s*[,}\]])", "\"\"");
                         // For user_properties the reply is read as name/value records. For other
                         // models it is read as plain fields. Example output: "a=1;b=2".
                         var finalResult = ParseJsonResponseValues(result, data.Model == UserPropertyType.user_properties, data.Key);
@@ -442,8 +442,7 @@ namespace BelbeTia.AccountServer
         }
 
         /// <summary>
-        /// Input has the form "k1=v1;k2=v2". Parts without exactly one '=' are skipped. For
-        /// user_properties, though, a comma is still written for each skipped part.
+        /// Input has the form "k1=v1;k2=v2". Parts without exactly one '=' are skipped.
         /// </summary>
         private string FormatKeyValues(UserPropertyType model, string keyValues)
         {
@@ -454,7 +453,7 @@ namespace BelbeTia.AccountServer
                 
                 for (int i = 0; i < keyValueParts.Length; i++)
                 {
-                    if (i != 0)
+                    if (keyValueObjects != "[" && keyValueParts[i].Split('=').Length == 2)
                     {
                         keyValueObjects += ",";
                     }
@@ -465,8 +464,8 @@ namespace BelbeTia.AccountServer
                         keyValueObjects += "{";
                         keyValueObjects += "\"app_id\" : \"" + appId + "\",";
                         keyValueObjects += "\"account_id\" : \"" + AccountId + "\",";
-                        keyValueObjects += "\"name\" : \"" + kv[0] + "\",";
-                        keyValueObjects += "\"value\" : \"" + kv[1] + "\"";
+                        keyValueObjects += "\"name\" : " + Quote(kv[0]) + ",";
+                        keyValueObjects += "\"value\" : " + Quote(kv[1]);
                         keyValueObjects += "}";
                     }
                 }
@@ -496,7 +495,7 @@ namespace BelbeTia.AccountServer
                         {
                             keyValueObject += ",";
                         }
-                        keyValueObject += "\"" + kv[0] + "\" : \"" + kv[1] + "\"";
+                        keyValueObject += Quote(kv[0]) + " : " + Quote(kv[1]);
                         count++;
                     }
                 }
@@ -505,9 +504,8 @@ namespace BelbeTia.AccountServer
                 // This is a plain substring test on the text built so far.
                 if (!keyValueObject.Contains("account_id"))
                 {
-                    // If no part was valid, the leading comma produces "{,\"account_id\"...",
-                    // which is not valid JSON.
-                    keyValueObject += ",\"account_id\" : \"" + AccountId + "\"";
+                    // If no part was valid, the account id comes first, with no comma before it.
+                    keyValueObject += (count != 0 ? "," : "") + "\"account_id\" : \"" + AccountId + "\"";
                     if (model != UserPropertyType.user_properties && model != UserPropertyType.user_accounts)
                     {
                         keyValueObject += ",\"device_id\" : \"" + DeviceId + "\"";    
@@ -538,22 +536,22 @@ namespace BelbeTia.AccountServer
                 case UserPropertyType.user_properties:
                 case UserPropertyType.user_coins:
                     keyValueObject = "[{";
-                    keyValueObject += "\"name\" : \"" + key + "\"";
-                    keyValueObject += ",\"value\" : \"" + value + "\"";
+                    keyValueObject += "\"name\" : " + Quote(key);
+                    keyValueObject += ",\"value\" : " + Quote(value);
                     keyValueObject += ",\"account_id\" : \"" + AccountId + "\"";
                     keyValueObject += ",\"app_id\" : \"" + appId + "\"";
                     keyValueObject += "}]";
                     break;
                 case UserPropertyType.user_accounts:
                     keyValueObject = "[{";
-                    keyValueObject += "\"" + key + "\" : \"" + value + "\"";
+                    keyValueObject += Quote(key) + " : " + Quote(value);
                     keyValueObject += ",\"account_id\" : \"" + AccountId + "\"";
                     keyValueObject += ",\"app_id\" : \"" + appId + "\"";                    
                     keyValueObject += "}]";
                     break;
                 default:
                     keyValueObject = "[{";
-                    keyValueObject += "\"" + key + "\" : \"" + value + "\"";
+                    keyValueObject += Quote(key) + " : " + Quote(value);
                     keyValueObject += ",\"account_id\" : \"" + AccountId + "\"";
                     keyValueObject += ",\"device_id\" : \"" + DeviceId + "\"";
                     keyValueObject += ",\"app_id\" : \"" + appId + "\"";                    
@@ -561,6 +559,14 @@ namespace BelbeTia.AccountServer
                     break;                    
             }
             return keyValueObject;
+        }
+
+        /// <summary>
+        /// A key or value as a quoted JSON string, its quotes and backslashes escaped; null gives "".
+        /// </summary>
+        private static string Quote(string text)
+        {
+            return new JSONData(text ?? "").ToString();
         }
 
         public bool SetCloudData(UserPropertyType model, String keyValues)

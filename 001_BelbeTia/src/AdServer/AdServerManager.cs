@@ -151,16 +151,16 @@ namespace BelbeTia.AdServer
                         MediaData mediaData = response.State as MediaData;
                         if (mediaData != null)
                         {
-                            FileStream fileOutput = File.Create(cachePath + mediaData.MediaInfo.mediaId);
-                            int offset = 0;
-                            byte[] buffer = new byte[4096];
-                            while ((offset = response.StreamResult.Read(buffer, 0, buffer.Length)) != 0)
+                            using (response.StreamResult)
+                            using (FileStream fileOutput = File.Create(cachePath + mediaData.MediaInfo.mediaId))
                             {
-                                fileOutput.Write(buffer, 0, offset);
+                                int offset = 0;
+                                byte[] buffer = new byte[4096];
+                                while ((offset = response.StreamResult.Read(buffer, 0, buffer.Length)) != 0)
+                                {
+                                    fileOutput.Write(buffer, 0, offset);
+                                }
                             }
-
-                            fileOutput.Close();
-                            response.StreamResult.Close();
                             inventoryToMediaMap[mediaData.inventoryId] = mediaData.MediaInfo.mediaId;
                             inventoryToAssignmentMap[mediaData.inventoryId] = mediaData.assignmentId;
 
