@@ -73,6 +73,10 @@ namespace CalteTro
             set;
         }
 
+        // The texture and sprite made for the ad shown now, released when the next ad replaces them.
+        private Texture2D adTexture;
+        private Sprite adSprite;
+
         private bool initialized = false;
         public bool Initialized {
             get {
@@ -124,6 +128,8 @@ namespace CalteTro
                 UnityEngine.UI.Image theImage = GetComponent<UnityEngine.UI.Image>();
                 if (theImage == null) {
                     Debug.LogError("adbillboard no original image component");
+                    Destroy(texture);
+                    return;
                 }
                 // Opaque white undoes the clear color set in Start so the sprite shows unmodified.
                 theImage.color = Color.white;
@@ -133,10 +139,18 @@ namespace CalteTro
                     new Rect(0.0f, 0.0f, texture.width, texture.height), 
                     new Vector2 (0.0f, 0.0f));
                 theImage.sprite = sprite; 
+                if (adSprite != null) {
+                    Destroy(adSprite);
+                }
+                adSprite = sprite;
             } else {
                 // replace material with one that represents the loaded image data
                 GetComponent<Renderer>().material.mainTexture = texture;
             }
+            if (adTexture != null) {
+                Destroy(adTexture);
+            }
+            adTexture = texture;
 
             // Initialized only becomes true after a non-null payload has been applied.
             ContentUpdated = true;

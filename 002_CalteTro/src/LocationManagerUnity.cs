@@ -42,6 +42,8 @@ namespace CalteTro
         protected float _timeSinceLastRefresh;
         protected float _timeSinceLastLocationRefresh;
         protected bool _waitingForUpdatedLocation;
+        // The provider that the request waiting for a location named.
+        protected string _providerName = "";
 
         protected LocationManagerUnity()
         {
@@ -96,12 +98,12 @@ namespace CalteTro
                         return;
                     }
 
-                    ILocationServiceProvider locationServiceProvider = ProviderManager.Instance.Select<ILocationServiceProvider>();
+                    ILocationServiceProvider locationServiceProvider = ProviderManager.Instance.Select<ILocationServiceProvider>(_providerName);
                     if (locationServiceProvider != null) {
                         if (locationServiceProvider.IsLocationUpdated) {
 
                             // update account manager
-                            string locationData = GetLastLocation();
+                            string locationData = GetLastLocation(_providerName);
                             Debug.Log("LocationManagerUnity:locationData=" + locationData);
                             AccountManagerUnity.Instance.SetPropertyData(locationData);
 
@@ -146,6 +148,7 @@ namespace CalteTro
 
         public void OnDestroy()
         {
+            Events.instance.RemoveListener<GameEvent>(OnGameEvent);
         }
 
         protected static LocationManagerUnity _instance;
@@ -288,6 +291,7 @@ namespace CalteTro
                         _requestMap[pair] = DateTime.Now;
                     }
                 }
+                _providerName = providerName;
                 _waitingForUpdatedLocation = true;
             }
             
