@@ -94,7 +94,9 @@ namespace Tests
                 dispatcher.Post(server, "/counted", null, "12345", RequestPriority.Normal);
                 Collect(server, 1);
                 dispatcher.Get(server, "/missing", null, RequestPriority.Normal);
-                Assert.Null(Collect(server, 1)[0].StringResult);
+                IResponse missing = Collect(server, 1)[0];
+                Assert.Null(missing.StringResult);
+                Assert.False(missing.Success);
                 StubFixture.Until(() => { lock (events) return events.Count == 4; });
             }
             finally

@@ -172,18 +172,20 @@ namespace CoreWebServices {
                 // queued as a failure with no data.
                 if (unknownDelegate is AsyncWebServerCaller) {
                     string returnValue = (unknownDelegate as AsyncWebServerCaller).EndInvoke(result);
-                    var newResponse = new Response(request, returnValue, true);
+                    var newResponse = new Response(request, returnValue, returnValue != null);
                     ResponseQueued(newResponse, returnValue == null ? -1 : Encoding.UTF8.GetByteCount(returnValue));
                 } else if (unknownDelegate is AsyncWebServerStreamCaller) {
                     Stream returnValue = (unknownDelegate as AsyncWebServerStreamCaller).EndInvoke(result);
-                    var newResponse = new Response(request, returnValue);
+                    var newResponse = new Response(request, returnValue, returnValue != null);
                     ResponseQueued(newResponse, returnValue == null ? -1 : returnValue.Length);
                 } else {
                     var newResponse = new Response(request, false);
                     ResponseQueued(newResponse, -1);
                 }
             } catch (Exception ex) {
+                // A call that throws is queued as a failure, so its caller still gets a reply.
                 Trace.WriteLine(ex.Message);
+                ResponseQueued(new Response(request, false), -1);
             }
         }
 
