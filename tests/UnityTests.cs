@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using CalteTro;
 using CoreWebServices;
 using CoreWebServicesUnity;
@@ -134,6 +135,23 @@ namespace Tests
             Assert.Contains("AssetReady pack1", raised);
             Assert.Equal("night", RegistryManagerUnity.Instance.GetLocalProperty("pack1_settings", "theme"));
             Assert.Equal("Config", RegistryManagerUnity.Instance.GetLocalProperty("resource_pack1", "type"));
+
+            // Past the refresh interval the cached asset is looked up again once a second at most,
+            // not on every frame.
+            int lookups = 0;
+            WebServiceDispatcher.RequestDelegate onSent = r => { if (r.UrlPath == "/lookup" && r.UrlParams["asset_id"] == "pack1") Interlocked.Increment(ref lookups); };
+            WebServiceDispatcher.Instance.OnRequestSent += onSent;
+            resources.RefreshTimeInSec = 1;
+            try
+            {
+                stub.Frames(() => false, 2.5);
+            }
+            finally
+            {
+                resources.RefreshTimeInSec = 600;
+                WebServiceDispatcher.Instance.OnRequestSent -= onSent;
+            }
+            Assert.InRange(lookups, 1, 3);
         }
 
         [Fact]

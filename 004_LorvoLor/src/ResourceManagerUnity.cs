@@ -216,6 +216,7 @@ namespace LorvoLor
                     if (elapsed > this.RefreshTimeInSec)
                     {
                         asset.numRetry++;
+                        asset.lastUpdate = now;
 
                         string regKey = GetRegistryKey(assetId);
                         RegistryManagerUnity.Instance.SetLocalProperty(regKey, "last_update_request", DateTime.Now.ToString());
@@ -241,6 +242,7 @@ namespace LorvoLor
                     else if (elapsed > this.RefreshTimeInSec)
                     {
                         // refresh request on time out interval
+                        asset.lastUpdate = now;
                         string regKey = GetRegistryKey(assetId);
                         RegistryManagerUnity.Instance.SetLocalProperty(regKey, "last_update_request", DateTime.Now.ToString());
 
@@ -325,6 +327,8 @@ namespace LorvoLor
             {
                 _fileServerManager = null;
             }
+
+            Events.instance.RemoveListener<GameEvent>(OnGameEvent);
 
         }
 
@@ -685,6 +689,7 @@ namespace LorvoLor
             if (bytes == null)
             {
                 Debug.Log("Invalid image target for dynamic resource");
+                Destroy(tex);
                 return null;
             }
 
@@ -693,12 +698,14 @@ namespace LorvoLor
             if (!tex.LoadImage(bytes))
             {
                 Debug.Log("Unable to load texture");
+                Destroy(tex);
                 return null;
             }
 
             if (tex.width == 0 && tex.height == 0)
             {
                 Debug.Log("Invalid texture size");
+                Destroy(tex);
                 return null;
             }
 

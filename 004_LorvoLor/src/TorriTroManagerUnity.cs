@@ -728,9 +728,11 @@ namespace LorvoLor {
 
 				foreach (GalmeVan.Server.Results.Fixture serverFixture in serverFixtures) {
 					
-					// The indexer throws KeyNotFoundException when the fixture's competitionId is
-					// not in Competitions, for example before any competition list has arrived,
-					// and the rest of this batch is then not processed.
+					// A fixture whose competitionId is not in Competitions yet, for example before
+					// any competition list has arrived, is skipped; the rest of the batch goes on.
+					if (!Competitions.ContainsKey(serverFixture.competitionId)) {
+						continue;
+					}
 					int fixtureIndex = Competitions[serverFixture.competitionId].fixtures.FindIndex(x => x.fixtureId == serverFixture.fixtureId);
 					
 					if (fixtureIndex >= 0) {
