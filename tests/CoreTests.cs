@@ -146,7 +146,7 @@ namespace Tests
             Assert.Empty(competitions);
 
             News news = new News();
-            news.parseJSON("{\"items\":[{\"itemType\":\"video\"},{\"itemType\":\"text\",\"message\":\"hi\"}]}");
+            news.parseJSON("{\"items\":[{\"type\":\"video\"},{\"type\":\"text\",\"message\":\"hi\"}]}");
             Assert.Equal("hi", Assert.IsType<TextNewsItem>(Assert.Single(news)).message);
 
             ShopActivity activity = new ShopActivity("x", ShopActivity.ShopActivityType.purchased);

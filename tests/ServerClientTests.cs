@@ -186,11 +186,15 @@ namespace Tests
             Competition winter = results.OfType<Competitions>().First().Single(c => c.competitionId == "C1");
             Assert.Equal(new[] { "F1", "F2" }, winter.fixtures.Select(f => f.fixtureId));
             Assert.Equal("Blues", winter.fixtures[0].teamBName);
+            Competitions again = new Competitions();
+            again.parseJSON(results.OfType<Competitions>().First().toJSON());
+            Assert.Equal("Blues", again.Single(c => c.competitionId == "C1").fixtures[0].teamBName);
             Assert.Equal(new DateTime(2026, 12, 1, 10, 0, 0), results.OfType<Competition>().First().startDate);
             Fixture second = results.OfType<Fixture>().First(f => f.fixtureId == "F2");
             Assert.Equal("Greens", second.teamAName);
             News news = results.OfType<News>().First();
             Assert.Equal(3, Assert.IsType<ScoreNewsItem>(news[0]).score);
+            Assert.Equal("Sam", ((ScoreNewsItem)news[0]).playerName);
             Assert.Equal(NewsItemType.text, news[1].GetNewsItemType());
             Assert.Equal(new[] { 150, 400 }, results.OfType<Shop>().First().Select(i => i.price));
             Assert.Equal(ShopActivity.ShopActivityType.purchased, results.OfType<ShopActivity>().First(a => a.itemKey == "kit").activityType);

@@ -250,7 +250,7 @@ namespace GalmeVan.Server
 							foreach (JSONClass jsonClass in checkResponse["shop_activities"].AsArray)
 							{
 								ShopActivity parsedShopActivity = new ShopActivity ();
-								parsedShopActivity.parseJSON (jsonClass);
+								parsedShopActivity.parseJSON (jsonClass.ToString ());
 								torriTroResults.Add(parsedShopActivity);
 							}
 						}

@@ -53,7 +53,7 @@ namespace GalmeVan.Server.Results
 			result["currentServerDateTime"] = currentServerDateTime.ToString("yyyy-MM-dd HH:mm:ss");
 			result["status"] = status;
 			foreach (Fixture fixture in fixtures) {
-				result ["fixtures"] [-1] = fixture.toJSON ();
+				result ["fixtures"] [-1] = JSONNode.Parse (fixture.toJSON ());
 			}
 			return result.ToJSON(1);
 		}

@@ -13,10 +13,11 @@ namespace GalmeVan.Server.Results
 
 		public string toJSON()
 		{
-			JSONClass result = new JSONClass();
+			// A bare array of competition objects, the form parseJSON reads.
+			JSONArray result = new JSONArray();
 			foreach (Competition competition in this)
 			{
-				result["competitions"][-1] = competition.toJSON ();
+				result[-1] = JSONNode.Parse (competition.toJSON ());
 			}
 			return result.ToJSON(1);
 		}

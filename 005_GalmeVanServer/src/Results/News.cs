@@ -31,11 +31,11 @@ namespace GalmeVan.Server.Results
 			foreach (JSONClass jsonClass in requestClass["items"].AsArray)
 			{
 				INewsItem newsItem = null;
-				if (jsonClass["itemType"].Value == "score")
+				if (jsonClass["type"].Value == "score")
 				{
-					newsItem = new ScoreNewsItem { playerName = jsonClass["playerName"].Value,team = jsonClass["team"].Value, score = jsonClass["score"].AsInt };
+					newsItem = new ScoreNewsItem { playerName = jsonClass["player_name"].Value,team = jsonClass["team"].Value, score = jsonClass["score"].AsInt };
 				}
-				if (jsonClass["itemType"].Value == "text")
+				if (jsonClass["type"].Value == "text")
 				{
 					newsItem = new TextNewsItem { message = jsonClass["message"].Value };
 				}

@@ -12,10 +12,11 @@ namespace GalmeVan.Server.Results
 	{
 		public string toJSON()
 		{
-			JSONClass result = new JSONClass();
+			// A bare array of shop item objects, the form parseJSON reads.
+			JSONArray result = new JSONArray();
 			foreach (ShopItem shopItem in this)
 			{
-				result["shopItems"][-1] = shopItem.toJSON ();
+				result[-1] = JSONNode.Parse (shopItem.toJSON ());
 			}
 			return result.ToJSON(1);
 		}
