@@ -179,8 +179,7 @@ namespace CoreWebServices {
                     var newResponse = new Response(request, returnValue, returnValue != null);
                     ResponseQueued(newResponse, returnValue == null ? -1 : returnValue.Length);
                 } else {
-                    var newResponse = new Response(request, false);
-                    ResponseQueued(newResponse, -1);
+                    ResponseQueued(new Response(request, false), -1);
                 }
             } catch (Exception ex) {
                 // A call that throws is queued as a failure, so its caller still gets a reply.

@@ -120,7 +120,7 @@ namespace BelbeTia.AdServer
                         Console.WriteLine("AdServerManager no assignment available - json parse error");
                         continue;
                     }
-                    string assignmentId = (string)jsonObj["assignmentId"];
+                    string assignmentId = jsonObj["assignmentId"];
                     AssignmentData assignmentData = response.State as AssignmentData;
 
                     inventoryToAssignmentMap[assignmentData.inventoryId] = assignmentId;
@@ -135,10 +135,10 @@ namespace BelbeTia.AdServer
                         else
                         {
                             // Assign the assignment Id and media id to the inventory item even if the media isn't new to us
-                            if(!inventoryToMediaMap.ContainsKey(assignmentData.inventoryId) || inventoryToMediaMap[assignmentData.inventoryId] != ((JSONNode) media)["mediaId"].Value)
+                            if(!inventoryToMediaMap.ContainsKey(assignmentData.inventoryId) || inventoryToMediaMap[assignmentData.inventoryId] != media["mediaId"].Value)
                             {
                                 inventoryToAssignmentMap[assignmentData.inventoryId] = assignmentId;
-                                inventoryToMediaMap[assignmentData.inventoryId] = (string) ((JSONNode) media)["mediaId"];
+                                inventoryToMediaMap[assignmentData.inventoryId] = media["mediaId"];
                                 updatedList.Add(assignmentData.inventoryId);
                             }
                         }

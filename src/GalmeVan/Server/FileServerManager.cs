@@ -80,22 +80,19 @@ namespace GalmeVan.Server
             if (fileType == ResourceServerManager.FileType.Bundle ||
                 fileType == ResourceServerManager.FileType.Config)
             {
-                using (new WebClient())
-                {
-                    if (!Directory.Exists(GetCacheDir(info)))
-                        Directory.CreateDirectory(GetCacheDir(info));
+                if (!Directory.Exists(GetCacheDir(info)))
+                    Directory.CreateDirectory(GetCacheDir(info));
 
-                    info.FilePath = GetCacheFile(info);
-                    info.UnpackPath = GetUnpackDir(info);
-                    info.ProgressMax = 100;
-                    info.Progress = 0;
+                info.FilePath = GetCacheFile(info);
+                info.UnpackPath = GetUnpackDir(info);
+                info.ProgressMax = 100;
+                info.Progress = 0;
 
 
-                    // The request path is "/assetId/version/fileName".
-                    WebServiceDispatcher.Instance.Get(this, "/" + info.AssetId + "/" + info.Version + "/" + info.FileName, null, RequestPriority.Low, info, true);
-                    // Listeners see Download with Progress 0 before any data arrives.
-                    NotifyWithState(info, FileState.Download);
-                }
+                // The request path is "/assetId/version/fileName".
+                WebServiceDispatcher.Instance.Get(this, "/" + info.AssetId + "/" + info.Version + "/" + info.FileName, null, RequestPriority.Low, info, true);
+                // Listeners see Download with Progress 0 before any data arrives.
+                NotifyWithState(info, FileState.Download);
                 return true;
             }
 
@@ -124,7 +121,7 @@ namespace GalmeVan.Server
                 // Null or empty responses are skipped, and no state change is reported for them.
                 if (response.StreamResult != null && response.StreamResult.Length > 0) {
                     // This is the FileInfo that Download passed as the request state.
-                    FileInfo state = ((IRequest)response).State as FileInfo;
+                    FileInfo state = response.State as FileInfo;
 
                     if (File.Exists(state.FilePath))
                         File.Delete(state.FilePath);
@@ -284,7 +281,7 @@ namespace GalmeVan.Server
                             using (Stream fileStreamToWrite = File.Create(fileToExtractPath))
                             {
                                 int bufferSize = 2048;
-                                byte[] buffer = new byte[2048];
+                                byte[] buffer = new byte[bufferSize];
 
                                 while (true)
                                 {
