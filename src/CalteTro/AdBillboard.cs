@@ -162,14 +162,14 @@ namespace CalteTro
         {
             // Instance returns null during application quit, so both managers are null-checked
             // before unregistering.
-            AdManagerUnity am = AdManagerUnity.Instance;
-            if (am != null) {
-                am.UnregisterAdObject(gameObject);
+            AdManagerUnity adManager = AdManagerUnity.Instance;
+            if (adManager != null) {
+                adManager.UnregisterAdObject(gameObject);
             }
 
-            AnalyticsManagerUnity am2 = AnalyticsManagerUnity.Instance;
-            if (am2 != null) {
-                am2.UnregisterAdObject(this);
+            AnalyticsManagerUnity analyticsManager = AnalyticsManagerUnity.Instance;
+            if (analyticsManager != null) {
+                analyticsManager.UnregisterAdObject(this);
             }
         }
     }

@@ -145,11 +145,11 @@ namespace LorvoLor {
 
 			string goName = "(singleton) " + typeof(TorriTroManagerUnity).ToString ();
 
-			GameObject thisGameObject = GameObject.Find(goName);
+			GameObject singletonGameObject = GameObject.Find(goName);
 
 			// Find returns the first object with the singleton name; any other object carrying
 			// this component destroys itself and skips the cache load, keeping one live manager.
-			if ((thisGameObject != null) && (thisGameObject != gameObject)) {
+			if ((singletonGameObject != null) && (singletonGameObject != gameObject)) {
 				Destroy(gameObject);
 				Debug.LogWarning ("destroying singleton copy of " + goName);
 				return;

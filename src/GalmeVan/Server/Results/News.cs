@@ -17,10 +17,10 @@ namespace GalmeVan.Server.Results
 		public void parseJSON(String json)
 		{
 			// No null check here: unparsable input makes the lookups below throw.
-			JSONNode requestClass = JSONNode.Parse (json);
+			JSONNode jsonObjects = JSONNode.Parse (json);
 			try
 			{
-				createdWhen = DateTime.Parse (requestClass["createdWhen"].Value); 
+				createdWhen = DateTime.Parse (jsonObjects["createdWhen"].Value); 
 			}
 			catch (FormatException)
 			{
@@ -28,7 +28,7 @@ namespace GalmeVan.Server.Results
 			}
 			// Only "score" and "text" item types are kept; entries of any other type are skipped
 			// silently.
-			foreach (JSONClass jsonClass in requestClass["items"].AsArray)
+			foreach (JSONClass jsonClass in jsonObjects["items"].AsArray)
 			{
 				INewsItem newsItem = null;
 				if (jsonClass["type"].Value == "score")
